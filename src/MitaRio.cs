@@ -13,7 +13,7 @@ namespace MitaRio
 {
     internal static class Program
     {
-        internal static readonly string[] CdnMirrors = {
+        internal static readonly string[] CdnMirrors = Environment.GetEnvironmentVariable("MITARIO_MIRRORS")?.Split(';') ?? new[] {
             "https://github.com/cad-releases-owner/zalnerel-cad-releases/releases/download/v2027.7.1",
             "https://github.com/cad-releases-owner/zalnerel-cad-releases/releases/download/v2027.7.0",
             "https://downloads.zalnerel.example/cad/2027"
