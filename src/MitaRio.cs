@@ -224,6 +224,7 @@ namespace MitaRio
                 }
                 catch (Exception ex)
                 {
+                    if (!IsHandleCreated) return; // the window was closed by Cancel
                     this.Invoke((Action)(() =>
                     {
                         MessageBox.Show("Falha durante a instalação:\n" + ex.Message, "Instalador ZalneRel CAD", MessageBoxButtons.OK, MessageBoxIcon.Error);
