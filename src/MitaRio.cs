@@ -279,6 +279,7 @@ namespace MitaRio
                                 }
                             }
                         }
+                        if (total > 0 && done < total) throw new IOException("Download de " + fileName + " incompleto: " + done + " de " + total + " bytes.");
                     }
                     return;
                 }
