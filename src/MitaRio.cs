@@ -257,12 +257,12 @@ namespace MitaRio
                         long done = 0;
                         int read;
                         byte[] buffer = new byte[65536];
-                        long lastUpdate = 0;
+                        int lastUpdate = Environment.TickCount - 181;
                         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
                             fs.Write(buffer, 0, read);
                             done += read;
-                            long now = Environment.TickCount;
+                            int now = Environment.TickCount;
                             if (now - lastUpdate > 180)
                             {
                                 lastUpdate = now;
