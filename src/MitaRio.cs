@@ -20,6 +20,7 @@ namespace MitaRio
         };
 
         private const string AppId = "ZalneRel_CAD_2027";
+        private static readonly string[] FileExtensions = { ".torm", ".stormz", ".torma", ".torm2", ".sc" };
 
         [STAThread]
         static int Main(string[] args)
@@ -45,10 +46,9 @@ namespace MitaRio
             string icon = Path.Combine(installDir, "app", "assets", "zalnerel_cad.ico");
             if (!File.Exists(icon)) icon = exe;
 
-            string[] exts = { ".torm", ".stormz", ".torma", ".torm2", ".sc" };
             using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
             {
-                foreach (string e in exts)
+                foreach (string e in FileExtensions)
                     using (RegistryKey k = rk.CreateSubKey(e))
                         k.SetValue("", "ZalneRelCAD.Document");
 
@@ -109,6 +109,12 @@ namespace MitaRio
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\ZalneRelCAD.Document", false);
+                foreach (string e in FileExtensions)
+                {
+                    object progId;
+                    using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + e)) progId = k?.GetValue("");
+                    if ("ZalneRelCAD.Document".Equals(progId)) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + e, false);
+                }
                 string desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ZalneRel CAD 2027.lnk");
                 if (File.Exists(desktopLnk)) File.Delete(desktopLnk);
                 string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ZalneRel CAD 2027.lnk");
