@@ -119,7 +119,7 @@ namespace MitaRio
                 if (File.Exists(desktopLnk)) File.Delete(desktopLnk);
                 string startMenu = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "ZalneRel CAD 2027.lnk");
                 if (File.Exists(startMenu)) File.Delete(startMenu);
-                System.Diagnostics.Process.Start(new ProcessStartInfo("cmd.exe", "/C timeout /t 2 /nobreak >nul & rmdir /s /q \"" + installDir + "\"") { CreateNoWindow = true, UseShellExecute = false });
+                Process.Start(new ProcessStartInfo("cmd.exe", "/C timeout /t 2 /nobreak >nul & rmdir /s /q \"" + installDir + "\"") { CreateNoWindow = true, UseShellExecute = false });
                 MessageBox.Show("ZalneRel CAD 2027 removido com sucesso.", "ZalneRel CAD", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
             catch (Exception ex) { MessageBox.Show("Aviso ao remover: " + ex.Message); }
@@ -276,7 +276,7 @@ namespace MitaRio
                                 if (total > 0)
                                 {
                                     double totalMb = total / 1048576.0;
-                                    int val = pctStart + (int)((done * (long)pctSpan) / total);
+                                    int val = pctStart + (int)((done * pctSpan) / total);
                                     SetProgress(val, string.Format("Baixando {0} ({1:0.0} / {2:0.0} MB)...", fileName, mb, totalMb));
                                 }
                                 else
