@@ -79,8 +79,7 @@ namespace MitaRio
             }
 
             CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), exe, installDir, icon);
-            string programs = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-            CreateShortcut(programs, exe, installDir, icon);
+            CreateShortcut(Environment.GetFolderPath(Environment.SpecialFolder.Programs), exe, installDir, icon);
         }
 
         private static void CreateShortcut(string folder, string exePath, string workDir, string icoPath)
@@ -222,9 +221,8 @@ namespace MitaRio
 
                     this.Invoke((Action)(() =>
                     {
-                        var launch = Path.Combine(_installDir, "ZalneRel_CAD.exe");
-                        if (File.Exists(launch))
-                            Process.Start(new ProcessStartInfo(launch) { WorkingDirectory = _installDir });
+                        if (File.Exists(targetExe))
+                            Process.Start(new ProcessStartInfo(targetExe) { WorkingDirectory = _installDir });
                         Close();
                     }));
                 }
