@@ -46,13 +46,13 @@ namespace MitaRio
             string icon = Path.Combine(installDir, "app", "assets", "zalnerel_cad.ico");
             if (!File.Exists(icon)) icon = exe;
 
-            using (RegistryKey rk = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
+            using (RegistryKey classes = Registry.CurrentUser.CreateSubKey(@"Software\Classes"))
             {
-                foreach (string e in FileExtensions)
-                    using (RegistryKey k = rk.CreateSubKey(e))
+                foreach (string ext in FileExtensions)
+                    using (RegistryKey k = classes.CreateSubKey(ext))
                         k.SetValue("", "ZalneRelCAD.Document");
 
-                using (RegistryKey doc = rk.CreateSubKey("ZalneRelCAD.Document"))
+                using (RegistryKey doc = classes.CreateSubKey("ZalneRelCAD.Document"))
                 {
                     doc.SetValue("", "Projeto 3D/2D ZalneRel CAD (.TORM / .STORMZ)");
                     using (RegistryKey dic = doc.CreateSubKey(@"DefaultIcon"))
@@ -108,11 +108,11 @@ namespace MitaRio
             {
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\" + AppId, false);
                 Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\ZalneRelCAD.Document", false);
-                foreach (string e in FileExtensions)
+                foreach (string ext in FileExtensions)
                 {
                     object progId;
-                    using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + e)) progId = k?.GetValue("");
-                    if ("ZalneRelCAD.Document".Equals(progId)) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + e, false);
+                    using (RegistryKey k = Registry.CurrentUser.OpenSubKey(@"Software\Classes\" + ext)) progId = k?.GetValue("");
+                    if ("ZalneRelCAD.Document".Equals(progId)) Registry.CurrentUser.DeleteSubKeyTree(@"Software\Classes\" + ext, false);
                 }
                 string desktopLnk = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "ZalneRel CAD 2027.lnk");
                 if (File.Exists(desktopLnk)) File.Delete(desktopLnk);
